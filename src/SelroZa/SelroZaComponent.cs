@@ -19,6 +19,7 @@ namespace SelroZa
         public SelroZaComponent(string name, string nickname, string group, string description
     ) : base(name, nickname, description, "Scout", group)
         {
+            LoadEnvironmentVariables();
         }
 
         /// <summary>
@@ -44,7 +45,7 @@ namespace SelroZa
                     trimValues: false,
                     overwriteExistingVars: true,
                     probeForEnv: false,
-                    probeLevelToSearch: 4));
+                    probeLevelsToSearch: 4));
                 
                 
                 System.Console.WriteLine($"Loaded environment variables from {envFilePath}");

@@ -131,7 +131,8 @@ namespace SelroZa.CreateJob
                                                                              measurementGroupList,
                                                                              measurementNameList,
                                                                              tolerance,
-                                                                             plane
+                                                                             plane,
+                                                                             new List<GH_Point>()
                                                                              );
 
                 //check if upload was successful

@@ -20,6 +20,7 @@ using System.Net.Http.Headers;
 using Rhino.FileIO;
 using Rhino;
 using Rhino.DocObjects;
+using ObjectAttributes = Rhino.DocObjects.ObjectAttributes;
 using System.IO;
 
 namespace ghaCreateJob.CreateJobCat

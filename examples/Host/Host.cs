@@ -97,7 +97,12 @@ public class Host
     }
   }
 
-  public void SetInputs(GH_Component component, string json) => SetInputs(component, JsonDocument.Parse(json).RootElement);
+  /// <summary>Sets the inputs from JSON text, then solves.</summary>
+  public void Solve(GH_Component component, string inputs)
+  {
+    SetInputs(component, JsonDocument.Parse(inputs).RootElement);
+    Solve(component);
+  }
 
   /// <summary>Solves the component, as a changed input does; the expiration that this solve raises is its own.</summary>
   public void Solve(GH_Component component) => OnUi(() => { component.ExpireSolution(true); Drain(component); });

@@ -26,7 +26,7 @@ public class Host
   readonly Assembly plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SelroZa.dll"));
   readonly Dictionary<GH_Component, SemaphoreSlim> expirations = new Dictionary<GH_Component, SemaphoreSlim>();
   public List<GH_Component> Components { get; } = new List<GH_Component>();
-  public static TimeSpan Timeout = TimeSpan.FromSeconds(30);
+  static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
 
   /// <summary>Runs the definition: its units, its components in order, then the session's redraws.</summary>
   public void Run(JsonElement definition, TextWriter output)
@@ -72,6 +72,8 @@ public class Host
     var type = plugin.GetTypes().First(t => t.Name == typeName && typeof(GH_Component).IsAssignableFrom(t) && !t.IsAbstract);
     GH_Component component = null;
     OnUi(() => component = (GH_Component)Activator.CreateInstance(type));
+    // Grasshopper reads the icon as it places a component
+    using (component.Icon_24x24) { }
     var expired = new SemaphoreSlim(0);
     component.SolutionExpired += (s, e) => expired.Release();
     expirations[component] = expired;

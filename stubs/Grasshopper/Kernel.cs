@@ -28,15 +28,13 @@ namespace Grasshopper.Kernel
   public class GH_Param
   {
     public string Name { get; }
-    public string NickName { get; }
-    public GH_ParamAccess Access { get; }
     public bool Optional { get; set; }
     internal IGH_Goo Default { get; }
     public List<IGH_Goo> VolatileData { get; } = new List<IGH_Goo>();
 
-    internal GH_Param(string name, string nickname, GH_ParamAccess access, IGH_Goo defaultValue)
+    internal GH_Param(string name, IGH_Goo defaultValue)
     {
-      Name = name; NickName = nickname; Access = access; Default = defaultValue;
+      Name = name; Default = defaultValue;
     }
 
     public void ClearData() => VolatileData.Clear();
@@ -69,9 +67,9 @@ namespace Grasshopper.Kernel
     internal GH_ParamManager(List<GH_Param> parameters) { this.parameters = parameters; }
     public GH_Param this[int index] => parameters[index];
 
-    internal int Add(string name, string nickname, GH_ParamAccess access, object defaultValue = null)
+    internal int Add(string name, object defaultValue = null)
     {
-      parameters.Add(new GH_Param(name, nickname, access, GH_Param.ToGoo(defaultValue)));
+      parameters.Add(new GH_Param(name, GH_Param.ToGoo(defaultValue)));
       return parameters.Count - 1;
     }
   }
@@ -79,21 +77,21 @@ namespace Grasshopper.Kernel
   public class GH_InputParamManager : GH_ParamManager
   {
     internal GH_InputParamManager(List<GH_Param> parameters) : base(parameters) { }
-    public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
-    public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(name, nickname, access, @default);
-    public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
-    public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(name, nickname, access, @default);
-    public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
-    public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
-    public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
-    public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
-    public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
+    public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+    public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(name, @default);
+    public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+    public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(name, @default);
+    public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+    public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+    public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+    public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
+    public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
   }
 
   public class GH_OutputParamManager : GH_ParamManager
   {
     internal GH_OutputParamManager(List<GH_Param> parameters) : base(parameters) { }
-    public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, access);
+    public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name);
   }
 
   public class GH_ComponentParamServer
@@ -147,17 +145,13 @@ namespace Grasshopper.Kernel
     readonly Dictionary<GH_RuntimeMessageLevel, List<string>> messages = new Dictionary<GH_RuntimeMessageLevel, List<string>>();
 
     public string Name { get; }
-    public string NickName { get; }
-    public string Description { get; }
-    public string Category { get; }
-    public string SubCategory { get; }
     public string Message { get; set; }
     public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
     public event EventHandler SolutionExpired;
 
     protected GH_Component(string name, string nickname, string description, string category, string subCategory)
     {
-      Name = name; NickName = nickname; Description = description; Category = category; SubCategory = subCategory;
+      Name = name;
       RegisterInputParams(new GH_InputParamManager(Params.Input));
       RegisterOutputParams(new GH_OutputParamManager(Params.Output));
     }

@@ -70,8 +70,6 @@ namespace Rhino.Geometry
       YAxis = Vector3d.CrossProduct(z, xDirection);
     }
 
-    public static Plane WorldXY => new Plane(Point3d.Origin, new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
-
     public Point3d ClosestPoint(Point3d point) => point + ZAxis * -((point - Origin) * ZAxis);
   }
 

@@ -56,11 +56,6 @@ namespace Rhino.Geometry
     }
   }
 
-  public class LineCurve : Curve
-  {
-    public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }) { }
-  }
-
   public class PolylineCurve : Curve
   {
     public PolylineCurve(IEnumerable<Point3d> points) : base(points) { }

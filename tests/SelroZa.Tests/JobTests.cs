@@ -16,8 +16,6 @@ namespace SelroZa.Tests
     {
       this.server = server;
       server.Reset();
-      Environment.SetEnvironmentVariable("USER_EMAIL", "jane@example.com");
-      Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem = Rhino.UnitSystem.Millimeters;
     }
 
     [Fact]

@@ -19,8 +19,6 @@ namespace SelroZa.Tests
     {
       this.server = server;
       server.Reset();
-      Environment.SetEnvironmentVariable("USER_EMAIL", "jane@example.com");
-      Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem = Rhino.UnitSystem.Millimeters;
     }
 
     /// <summary>The stored model of a set, checked against its metadata, with the positions of its first primitive.</summary>

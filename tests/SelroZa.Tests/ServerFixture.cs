@@ -39,10 +39,12 @@ namespace SelroZa.Tests
       server.WaitForExit();
     }
 
-    /// <summary>Removes every stored set and object.</summary>
+    /// <summary>Removes every stored set and object, and logs Jane in to a millimetre model.</summary>
     public void Reset()
     {
       foreach (var file in Directory.GetFiles(Data, "*", SearchOption.AllDirectories)) File.Delete(file);
+      Environment.SetEnvironmentVariable("USER_EMAIL", "jane@example.com");
+      Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem = Rhino.UnitSystem.Millimeters;
     }
 
     public JsonElement? Set(string id)

@@ -24,9 +24,7 @@ namespace SelroZa.Tests
     {
       server.Reset();
       server.Seed("Site", "set-1");
-      Environment.SetEnvironmentVariable("USER_EMAIL", "jane@example.com");
       Environment.SetEnvironmentVariable("USER_NAME", "Jane Doe");
-      RhinoDoc.ActiveDoc.ModelUnitSystem = UnitSystem.Millimeters;
       fetch = ServerFixture.Pick(host, "Site");
       session = host.Place("CameraSession");
       host.Solve(session, $"[true, {{\"output\":{fetch}}}]");

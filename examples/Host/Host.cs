@@ -121,21 +121,20 @@ public class Host
   /// <summary>Opens the component's right-click menu and clicks the item with the given text.</summary>
   public void PickMenuItem(GH_Component component, string text) => OnUi(() =>
   {
-    var menu = new ContextMenuStrip();
-    component.AppendAdditionalMenuItems(menu);
-    var item = menu.Items.OfType<ToolStripMenuItem>().First(i => i.Text == text);
-    menu.Items.Clear();
-    item.PerformClick();
+    OpenMenu(component).OfType<ToolStripMenuItem>().First(i => i.Text == text).PerformClick();
     Drain(component);
   });
 
-  public static IList<string> MenuItems(GH_Component component)
+  public static IList<string> MenuItems(GH_Component component) => OpenMenu(component).Select(i => i.Text).ToList();
+
+  /// <summary>The items that the component appends to its right-click menu; the menu gives them back when it closes.</summary>
+  static List<ToolStripItem> OpenMenu(GH_Component component)
   {
     var menu = new ContextMenuStrip();
     component.AppendAdditionalMenuItems(menu);
-    var texts = menu.Items.OfType<ToolStripItem>().Select(i => i.Text).ToList();
+    var items = menu.Items.OfType<ToolStripItem>().ToList();
     menu.Items.Clear();
-    return texts;
+    return items;
   }
 
   void Drain(GH_Component component)

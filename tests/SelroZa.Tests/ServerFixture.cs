@@ -59,13 +59,12 @@ namespace SelroZa.Tests
     /// <summary>The stored S3 object of a model id, once it has arrived.</summary>
     public byte[] Object(string modelId)
     {
-      string path = Directory.GetFiles(Data, modelId + ".glb", SearchOption.AllDirectories).FirstOrDefault();
-      for (int i = 0; path == null && i < 50; i++)
+      for (int i = 0; ; i++)
       {
+        string path = Directory.GetFiles(Data, modelId + ".glb", SearchOption.AllDirectories).FirstOrDefault();
+        if (path != null || i == 50) return File.ReadAllBytes(path);
         Thread.Sleep(100);
-        path = Directory.GetFiles(Data, modelId + ".glb", SearchOption.AllDirectories).FirstOrDefault();
       }
-      return File.ReadAllBytes(path);
     }
 
     public void Post(string path, string json) =>

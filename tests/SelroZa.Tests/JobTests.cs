@@ -28,6 +28,12 @@ namespace SelroZa.Tests
       Assert.True(fetch.Params.Output[0].VolatileData[0].CastTo(out ScoutSet picked));
       Assert.Equal("id-b", picked.id);
       Assert.Equal("Beta", fetch.Message);
+
+      // The solve that a refresh's fetch asks for still outputs the picked set
+      host.Solve(fetch, "[true]");
+      Assert.True(host.Wait(fetch, 1));
+      Assert.True(fetch.Params.Output[0].VolatileData[0].CastTo(out picked));
+      Assert.Equal("id-b", picked.id);
     }
 
     [Fact]

@@ -35,7 +35,10 @@ namespace SelroZa.Tests
     public void Create3DStoresTheSetAndItsModelInMetres()
     {
       var create = host.Place("ProjectCreate3D");
-      host.Solve(create, $"[true, [{Square}], \"Model\", [{{\"curve\":[[0,0,0],[1000,0,0]]}}], null, [\"L1\"], [\"G\"], true, 0.5]");
+      host.SetInputs(create, System.Text.Json.JsonDocument.Parse($"[true, [{Square}], \"Model\", [{{\"curve\":[[0,0,0],[1000,0,0]]}}], null, [\"L1\"], [\"G\"], true, 0.5]").RootElement);
+      // An object deleted from the document since it was referenced is left out of the model
+      create.Params.Input[1].AddVolatileData(new GH_Mesh(new Rhino.Geometry.Mesh()) { ReferenceID = Guid.NewGuid() });
+      host.Solve(create);
       Assert.True(host.Wait(create, 1));
 
       Assert.Equal("Upload Successful", create.Message);
@@ -62,6 +65,12 @@ namespace SelroZa.Tests
       Assert.Equal(0.02, set.GetProperty("plane").GetProperty("offset").GetDouble(), 9);
       Assert.Equal("2D", set.GetProperty("viewType").GetString());
       Assert.Equal(4, StoredModel(set).Count);
+
+      // A plane on the other side of the origin along its normal has a negative offset
+      host.Solve(create, "[false]");
+      host.Solve(create, $"[true, [{Square}], \"Below\", [{{\"point\":[100,200,50]}}], {{\"plane\":{{\"origin\":[0,0,-20],\"x\":[1,0,0],\"y\":[0,1,0]}}}}, [\"P1\"], [\"G\"], false, 0.5]");
+      Assert.True(host.Wait(create, 2));
+      Assert.Equal(-0.02, server.SetNamed("Below").GetProperty("plane").GetProperty("offset").GetDouble(), 9);
     }
 
     [Fact]

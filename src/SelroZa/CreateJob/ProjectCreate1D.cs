@@ -142,13 +142,14 @@ namespace SelroZa.CreateJob
                         // plain text.
                         string responseStr = upload1DResponse.Content.ReadAsStringAsync().Result;
                         responseStr = responseStr.Replace("\"", "");
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, responseStr);
                         Message = responseStr;
                     }
                     // Set before ExpireSolution so the re-solve it triggers returns immediately
                     // instead of uploading again.
                     justUploaded = true;
                     ExpireSolution(true);
+                    // Added after the re-solve, which clears runtime messages.
+                    if (!upload1DResponse.IsSuccessStatusCode) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, Message);
                 }));
 
             });
@@ -330,11 +331,12 @@ namespace SelroZa.CreateJob
                         {
                             // A failed model upload after a successful measurement upload is
                             // reported only as a failure; the measurement set already sent stays.
-                            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Upload of 3D model Failed");
                             Message = "Upload Failed";
                         }
                         justUploaded = true;
                         ExpireSolution(true);
+                        // Added after the re-solve, which clears runtime messages.
+                        if (!upload3DSuccess) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Upload of 3D model Failed");
                     }));
 
 
@@ -347,11 +349,12 @@ namespace SelroZa.CreateJob
                         // are.
                         string responseStr = upload1DResponse.Content.ReadAsStringAsync().Result;
                         Message = responseStr;
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, responseStr);
                         // Both completion paths set justUploaded before re-solving, so exactly one
                         // follow-up solve is skipped whatever the outcome.
                         justUploaded = true;
                         ExpireSolution(true);
+                        // Added after the re-solve, which clears runtime messages.
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Error, responseStr);
                     }));
                 }
 

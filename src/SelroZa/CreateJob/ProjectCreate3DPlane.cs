@@ -156,11 +156,12 @@ namespace SelroZa.CreateJob
                         else
                         {
 
-                            this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Upload of 3D model Failed");
                             Message = "Upload Failed";
                         }
                         justUploaded = true;
                         this.ExpireSolution(true);
+                        // Added after the re-solve, which clears runtime messages.
+                        if (!upload3DSuccess) this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Upload of 3D model Failed");
                     }));
 
                 }
@@ -171,9 +172,10 @@ namespace SelroZa.CreateJob
                         // This blocks the UI thread until the error body has been read.
                         string val = upload1DResponse.Content.ReadAsStringAsync().Result;
                         this.Message = val;
-                        this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, val);
                         justUploaded = true;
                         this.ExpireSolution(true);
+                        // Added after the re-solve, which clears runtime messages.
+                        this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, val);
                     }));
                 }
             });

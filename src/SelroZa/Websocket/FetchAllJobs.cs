@@ -86,20 +86,17 @@ namespace SelroZa.Websocket
 
     protected override void SolveInstance(IGH_DataAccess DA)
     {
-      // The solve that runs while a fetch is pending is skipped and only clears the flag, so that
-      // pass outputs nothing.
-      if (isFetching)
-      {
-        isFetching = false;
-        return;
-      }
+      // The solve that a finished fetch asks for only clears the flag and does not fetch again; it
+      // still outputs the picked set.
+      bool fetched = isFetching;
+      isFetching = false;
 
       bool refresh = false;
       DA.GetData(0, ref refresh);
 
       // Fetches on the first solve and whenever Refresh is true; otherwise the cached list is
       // reused.
-      if (firstPull || refresh)
+      if (!fetched && (firstPull || refresh))
       {
         menuList.Clear();
         scopes.Clear();
@@ -113,32 +110,43 @@ namespace SelroZa.Websocket
         Task.Run(async () =>
         {
           var response = await http.Get("/fetchAllJobs", json);
-          // On failure, the lists stay empty and the message stays "Fetching..." until the next
-          // solve.
+          // On failure, the lists stay empty until the next fetch.
           if (!response.IsSuccessStatusCode)
           {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to fetch jobs");
+            isFetching = false;
             return;
           }
           var result = JsonSerializer.Deserialize<FetchAllJobsResult>(response.Content.ReadAsStringAsync().Result);
+          var fetchedScopes = new List<ScoutSet>();
           foreach (var set in result.jobSets["sets"])
           {
-            scopes.Add(new ScoutSet(set.SetName, set.Id, set.ViewType));
+            fetchedScopes.Add(new ScoutSet(set.SetName, set.Id, set.ViewType));
           }
 
           // Sorting by name gives an alphabetical dropdown and fixes the index mapping used by
           // recordInput.
-          scopes.Sort((x, y) => x.name.CompareTo(y.name));
-          foreach (ScoutSet set in scopes)
+          fetchedScopes.Sort((x, y) => x.name.CompareTo(y.name));
+          // The lists are filled and the component re-solved on the UI thread, where the menu reads
+          // them and Grasshopper solutions run.
+          Rhino.RhinoApp.InvokeOnUiThread(() =>
           {
-            ToolStripMenuItem item = new ToolStripMenuItem(set.name);
-            item.Click += recordInput;
-            menuList.Add(item);
-          }
-          Message = null;
-          // Re-solving is marshalled to the UI thread, because Grasshopper solutions run there.
-          Rhino.RhinoApp.InvokeOnUiThread(() => ExpireSolution(true));
-        });
+            scopes.AddRange(fetchedScopes);
+            foreach (ScoutSet set in fetchedScopes)
+            {
+              ToolStripMenuItem item = new ToolStripMenuItem(set.name);
+              item.Click += recordInput;
+              menuList.Add(item);
+            }
+            Message = null;
+            ExpireSolution(true);
+          });
+        }).ContinueWith(fetch =>
+        {
+          // A request or response that throws fails the fetch as a failed status does.
+          AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to fetch jobs");
+          isFetching = false;
+        }, TaskContinuationOptions.OnlyOnFaulted);
       }
       // The earlier selection persists through refreshes, because outputScope is never cleared.
       if (outputScope != null)

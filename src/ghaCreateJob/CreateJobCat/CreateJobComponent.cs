@@ -226,14 +226,14 @@ namespace ghaCreateJob.CreateJobCat
       measurementJson.Add("setName", setName.Value.Trim());
       measurementJson.Add("measurementset_id", scopeId);
 
-      // The plane is optional; when present, its offset is its distance from the world origin, so
-      // it is never negative.
+      // The plane is optional; when present, its offset is its signed distance from the world
+      // origin along its normal, so opposite planes differ.
       if (plane != null)
       {
         double distance = 0;
         Point3d origin = new Point3d(0, 0, 0);
         Rhino.Geometry.Plane measurementPlane = plane.Value;
-        distance = measurementPlane.ClosestPoint(origin).DistanceTo(origin);
+        distance = (measurementPlane.ClosestPoint(origin) - origin) * measurementPlane.Normal;
         Dictionary<string, object> planeJson = new Dictionary<string, object>();
         // The normal gets the same axis swap as points but is not scaled, since it is a direction.
         planeJson.Add("normal", new double[] { measurementPlane.Normal.X, measurementPlane.Normal.Z, measurementPlane.Normal.Y * -1 });
@@ -294,8 +294,8 @@ namespace ghaCreateJob.CreateJobCat
       int errorCount = 0;
       foreach (var entry in geometry)
       {
-        // Only null entries count as errors; entries with no reference id or no geometry are
-        // skipped without counting.
+        // Only null entries count as errors; entries with no reference id, no object left in the
+        // document or no geometry are skipped without counting.
         if (entry == null)
         {
           errorCount++;
@@ -307,7 +307,7 @@ namespace ghaCreateJob.CreateJobCat
           continue;
         }
 
-        var geometryBase = RhinoDoc.ActiveDoc.Objects.Find(guid).Geometry;
+        var geometryBase = RhinoDoc.ActiveDoc.Objects.Find(guid)?.Geometry;
         if (geometryBase == null)
         {
           continue;
@@ -339,8 +339,8 @@ namespace ghaCreateJob.CreateJobCat
         Message = "No Geometry to Upload";
         return false;
       }
-      // The file name is fixed, so each upload overwrites the previous export.
-      var path = Path.GetTempPath() + "temp.glb";
+      // The file is named after the model, so uploads running at once do not share it.
+      var path = Path.GetTempPath() + modelId + ".glb";
       FileGltfWriteOptions fileGltfWriteOptions = new FileGltfWriteOptions();
       fileGltfWriteOptions.CullBackfaces = false;
       // glTF is Y-up, so Z is mapped to Y to match the axis swap used for measurement points.
@@ -355,7 +355,7 @@ namespace ghaCreateJob.CreateJobCat
         FilePath = path
       };
 
-      s3Client.PutObjectAsync(request);
+      await s3Client.PutObjectAsync(request);
       var jsonDictionary = new Dictionary<string, object>();
       jsonDictionary.Add("unique_id", modelId);
       jsonDictionary.Add("measurementset_id", scopeId);

@@ -94,14 +94,10 @@ namespace SelroZa.CreateJob
 
             // All trees are flattened, so branch structure is lost and items are matched only by
             // their order across branches.
-            List<GH_Curve> gc = new List<GH_Curve>();
-            gc = geometryList.FlattenData();
-            List<GH_String> measurementNameStringList = new List<GH_String>();
-            measurementNameStringList = measurementNameList.FlattenData();
-            List<GH_String> measurementGroupStringList = new List<GH_String>();
-            measurementGroupStringList = measurementGroupList.FlattenData();
-            List<GH_Point> measurementPointGHList = new List<GH_Point>();
-            measurementPointGHList = measurementPointList.FlattenData();
+            List<GH_Curve> gc = geometryList.FlattenData();
+            List<GH_String> measurementNameStringList = measurementNameList.FlattenData();
+            List<GH_String> measurementGroupStringList = measurementGroupList.FlattenData();
+            List<GH_Point> measurementPointGHList = measurementPointList.FlattenData();
 
             // Each curve is reduced to its two end points; any shape between them is not uploaded.
             List<Point3d> startPointList = new List<Point3d>();
@@ -264,16 +260,11 @@ namespace SelroZa.CreateJob
                 return;
             }
 
-            List<IGH_GeometricGoo> geometryList = new List<IGH_GeometricGoo>();
-            geometryList = geometryListTree.FlattenData();
-            List<GH_Curve> measurementCurveList = new List<GH_Curve>();
-            measurementCurveList = measurementCurveListTree.FlattenData();
-            List<GH_String> measurementNameList = new List<GH_String>();
-            measurementNameList = measurementNameListTree.FlattenData();
-            List<GH_String> measurementGroupList = new List<GH_String>();
-            measurementGroupList = measurementGroupListTree.FlattenData();
-            List<GH_Point> measurementPointList = new List<GH_Point>();
-            measurementPointList = measurementPointListTree.FlattenData();
+            List<IGH_GeometricGoo> geometryList = geometryListTree.FlattenData();
+            List<GH_Curve> measurementCurveList = measurementCurveListTree.FlattenData();
+            List<GH_String> measurementNameList = measurementNameListTree.FlattenData();
+            List<GH_String> measurementGroupList = measurementGroupListTree.FlattenData();
+            List<GH_Point> measurementPointList = measurementPointListTree.FlattenData();
 
             //check count of measurement point and names
             int measurementCount = measurementCurveList.Count + measurementPointList.Count;

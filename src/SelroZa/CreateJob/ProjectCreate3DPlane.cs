@@ -101,14 +101,10 @@ namespace SelroZa.CreateJob
 
             // plane passed the GetData check above, so it is not null here.
             Plane pl = plane.Value;
-            List<IGH_GeometricGoo> geometryList = new List<IGH_GeometricGoo>();
-            geometryList = Geometry.FlattenData();
-            List<GH_String> measurementNameList = new List<GH_String>();
-            measurementNameList = measurementName.FlattenData();
-            List<GH_String> measurementGroupList = new List<GH_String>();
-            measurementGroupList = measurementGroup.FlattenData();
-            List<GH_Point> points = new List<GH_Point>();
-            points = Points.FlattenData();
+            List<IGH_GeometricGoo> geometryList = Geometry.FlattenData();
+            List<GH_String> measurementNameList = measurementName.FlattenData();
+            List<GH_String> measurementGroupList = measurementGroup.FlattenData();
+            List<GH_Point> points = Points.FlattenData();
             List<Point3d> startPointList = new List<Point3d>();
             List<Point3d> endPointList = new List<Point3d>();
             // Start and end lists stay aligned by index with the flattened points. For example,
@@ -122,8 +118,7 @@ namespace SelroZa.CreateJob
             {
                 // Both jobId and the 3D file name are new GUIDs, so each toggle creates a separate
                 // job and never overwrites an earlier one.
-                Guid Vguid = Guid.NewGuid();
-                string jobId = Vguid.ToString();
+                string jobId = Guid.NewGuid().ToString();
                 HttpResponseMessage upload1DResponse = await Upload1DDataSet(jobId,
                                                                              setName,
                                                                              startPointList,
@@ -141,8 +136,7 @@ namespace SelroZa.CreateJob
                     // This re-solve happens while the 3D upload is still running; justUploaded
                     // makes it a no-op, and the message stays "Uploading 3D...".
                     Rhino.RhinoApp.InvokeOnUiThread(new Action(() => { Message = "Uploading 3D..."; justUploaded = true; this.ExpireSolution(true); }));
-                    Guid guid = Guid.NewGuid();
-                    string newFileName = guid.ToString();
+                    string newFileName = Guid.NewGuid().ToString();
 
                     //upload3D model
                     bool upload3DSuccess = await upload3DModel(jobId, geometryList, newFileName, is3D.Value);

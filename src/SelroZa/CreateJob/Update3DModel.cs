@@ -101,8 +101,7 @@ namespace SelroZa.CreateJob
             }
 
             //inputs look good!
-            List<IGH_GeometricGoo> geoList = new List<IGH_GeometricGoo>();
-            geoList = Geometry.FlattenData();
+            List<IGH_GeometricGoo> geoList = Geometry.FlattenData();
             ScoutSet Scope = new ScoutSet();
             // The generic input must cast to a ScoutSet and also pass verifyScoutSet; both
             // failures show the same message.

@@ -112,16 +112,12 @@ namespace SelroZa.CreateJob
                 Message = "Scope is not a valid Scout Set";
                 return;
             }
-            List<GH_Curve> measurementList = new List<GH_Curve>();
             // Flattening drops the tree's branch structure, so curves, points, names and groups
             // are matched only by their order after flattening.
-            measurementList = Curves.FlattenData();
-            List<GH_String> measurementNamesList = new List<GH_String>();
-            measurementNamesList = measurementName.FlattenData();
-            List<GH_String> measurementGroupsList = new List<GH_String>();
-            measurementGroupsList = measurementGroup.FlattenData();
-            List<GH_Point> measurementPointsList = new List<GH_Point>();
-            measurementPointsList = Points.FlattenData();
+            List<GH_Curve> measurementList = Curves.FlattenData();
+            List<GH_String> measurementNamesList = measurementName.FlattenData();
+            List<GH_String> measurementGroupsList = measurementGroup.FlattenData();
+            List<GH_Point> measurementPointsList = Points.FlattenData();
 
             // If the check fails, the solve returns without changing Message, so any feedback
             // comes from checkValidMeasurements.

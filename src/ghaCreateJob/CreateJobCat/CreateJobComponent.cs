@@ -230,10 +230,9 @@ namespace ghaCreateJob.CreateJobCat
       // origin along its normal, so opposite planes differ.
       if (plane != null)
       {
-        double distance = 0;
-        Point3d origin = new Point3d(0, 0, 0);
+        Point3d origin = Point3d.Origin;
         Rhino.Geometry.Plane measurementPlane = plane.Value;
-        distance = (measurementPlane.ClosestPoint(origin) - origin) * measurementPlane.Normal;
+        double distance = (measurementPlane.ClosestPoint(origin) - origin) * measurementPlane.Normal;
         Dictionary<string, object> planeJson = new Dictionary<string, object>();
         // The normal gets the same axis swap as points but is not scaled, since it is a direction.
         planeJson.Add("normal", new double[] { measurementPlane.Normal.X, measurementPlane.Normal.Z, measurementPlane.Normal.Y * -1 });

@@ -94,7 +94,7 @@ namespace SelroZa.CreateJob
 
             // All trees are flattened, so branch structure is lost and items are matched only by
             // their order across branches.
-            List<GH_Curve> gc = geometryList.FlattenData();
+            List<GH_Curve> measurementCurveList = geometryList.FlattenData();
             List<GH_String> measurementNameStringList = measurementNameList.FlattenData();
             List<GH_String> measurementGroupStringList = measurementGroupList.FlattenData();
             List<GH_Point> measurementPointGHList = measurementPointList.FlattenData();
@@ -102,10 +102,10 @@ namespace SelroZa.CreateJob
             // Each curve is reduced to its two end points; any shape between them is not uploaded.
             List<Point3d> startPointList = new List<Point3d>();
             List<Point3d> endPointList = new List<Point3d>();
-            for (int i = 0; i < gc.Count; i++)
+            for (int i = 0; i < measurementCurveList.Count; i++)
             {
-                startPointList.Add(gc[i].Value.PointAtStart);
-                endPointList.Add(gc[i].Value.PointAtEnd);
+                startPointList.Add(measurementCurveList[i].Value.PointAtStart);
+                endPointList.Add(measurementCurveList[i].Value.PointAtEnd);
             }
 
             // Validate the measurement inputs
@@ -277,8 +277,8 @@ namespace SelroZa.CreateJob
             }
             if(measurementCount != measurementNameList.Count || measurementCount != measurementGroupList.Count)
             {
-                string temp = $"Measurement Count Mismatch:\nMeasurements and Coordinate Total: { measurementCount }\nNames: { measurementNameList.Count }\nGroups: { measurementGroupList.Count }";
-                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, temp);
+                string message = $"Measurement Count Mismatch:\nMeasurements and Coordinate Total: { measurementCount }\nNames: { measurementNameList.Count }\nGroups: { measurementGroupList.Count }";
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, message);
                 Message = "Invalid QTY of Measurements";
                 return;
             }

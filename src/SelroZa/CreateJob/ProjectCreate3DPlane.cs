@@ -164,12 +164,12 @@ namespace SelroZa.CreateJob
 
                     Rhino.RhinoApp.InvokeOnUiThread(new Action(() => {
                         // This blocks the UI thread until the error body has been read.
-                        string val = upload1DResponse.Content.ReadAsStringAsync().Result;
-                        this.Message = val;
+                        string responseStr = upload1DResponse.Content.ReadAsStringAsync().Result;
+                        this.Message = responseStr;
                         justUploaded = true;
                         this.ExpireSolution(true);
                         // Added after the re-solve, which clears runtime messages.
-                        this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, val);
+                        this.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, responseStr);
                     }));
                 }
             });

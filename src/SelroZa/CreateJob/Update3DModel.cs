@@ -102,25 +102,25 @@ namespace SelroZa.CreateJob
 
             //inputs look good!
             List<IGH_GeometricGoo> geoList = Geometry.FlattenData();
-            ScoutSet Scope = new ScoutSet();
+            ScoutSet scoutSet = new ScoutSet();
             // The generic input must cast to a ScoutSet and also pass verifyScoutSet; both
             // failures show the same message.
-            if (!scope.CastTo(out Scope))
+            if (!scope.CastTo(out scoutSet))
             {
                 Message = "Scope is not a valid Scout Set";
                 return;
             }
-            if (!verifyScoutSet(Scope))
+            if (!verifyScoutSet(scoutSet))
             {
                 Message = "Scope is not a valid Scout Set";
                 return;
             }
             Message = "Updating...";
-            // Scope and geoList are captured by the task; is3D is read inside the task when it
+            // scoutSet and geoList are captured by the task; is3D is read inside the task when it
             // runs.
             Task.Run(async () =>
             {
-                bool uploadSuccess = await upload3DtoexistingProject(Scope.id, geoList, is3D.Value);
+                bool uploadSuccess = await upload3DtoexistingProject(scoutSet.id, geoList, is3D.Value);
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
                     if (uploadSuccess == true)

@@ -101,13 +101,13 @@ namespace SelroZa.CreateJob
             }
 
             //inputs look good!
-            ScoutSet Scope = new ScoutSet();
-            if (!scope.CastTo(out Scope))
+            ScoutSet scoutSet = new ScoutSet();
+            if (!scope.CastTo(out scoutSet))
             {
                 Message = "Scope is not a valid Scout Set";
                 return;
             }
-            if (!verifyScoutSet(Scope))
+            if (!verifyScoutSet(scoutSet))
             {
                 Message = "Scope is not a valid Scout Set";
                 return;
@@ -129,7 +129,7 @@ namespace SelroZa.CreateJob
             Message = "Updating... ";
             Task.Run(async () =>
             {
-                HttpResponseMessage res = await updateMeasurements(Scope.id,
+                HttpResponseMessage res = await updateMeasurements(scoutSet.id,
                                                                    measurementList,
                                                                    measurementGroupsList,
                                                                    measurementNamesList,

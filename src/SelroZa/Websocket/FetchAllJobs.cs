@@ -101,15 +101,15 @@ namespace SelroZa.Websocket
         menuList.Clear();
         scopes.Clear();
         firstPull = false;
-        Dictionary<string, string> json = new Dictionary<string, string>();
-        json.Add("type", "listName");
+        Dictionary<string, string> query = new Dictionary<string, string>();
+        query.Add("type", "listName");
         isFetching = true;
         Message = "Fetching...";
         // The request runs off the UI thread, so the solve returns at once and the menu fills in
         // later.
         Task.Run(async () =>
         {
-          var response = await http.Get("/fetchAllJobs", json);
+          var response = await http.Get("/fetchAllJobs", query);
           // On failure, the lists stay empty until the next fetch.
           if (!response.IsSuccessStatusCode)
           {

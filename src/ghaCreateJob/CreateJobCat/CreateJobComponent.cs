@@ -255,9 +255,9 @@ namespace ghaCreateJob.CreateJobCat
     {
       // Fetch the model id of the set from the server, then upload the model
 
-      Dictionary<string, string> json2 = new Dictionary<string, string>();
-      json2.Add("measurementset_id", scopeId);
-      var json = JsonSerializer.Serialize(json2);
+      Dictionary<string, string> jsonDictionary = new Dictionary<string, string>();
+      jsonDictionary.Add("measurementset_id", scopeId);
+      var json = JsonSerializer.Serialize(jsonDictionary);
       var response = await http.Post("/scope/getModelId", json);
       // The body is a JSON string literal, so the comparisons below include the surrounding
       // quotes.
@@ -276,8 +276,8 @@ namespace ghaCreateJob.CreateJobCat
         return await upload3DModel(scopeId, geometry, modelId, is3D);
       }
       // Deserializing strips the JSON quotes from the returned model id.
-      string modelId2 = JsonSerializer.Deserialize<string>(id);
-      return await upload3DModel(scopeId, geometry, modelId2, is3D);
+      string existingModelId = JsonSerializer.Deserialize<string>(id);
+      return await upload3DModel(scopeId, geometry, existingModelId, is3D);
     }
 
     // Upload the data for a 3D Create Job component
@@ -377,18 +377,18 @@ namespace ghaCreateJob.CreateJobCat
     public async Task<HttpResponseMessage> deleteMeasurementSet(ScoutSet scoutSet)
     {
       // The set is identified only by its id; its other fields are not sent.
-      Dictionary<string, string> json3 = new Dictionary<string, string>();
-      json3.Add("measurementset_id", scoutSet.id);
-      var json = JsonSerializer.Serialize(json3);
+      Dictionary<string, string> jsonDictionary = new Dictionary<string, string>();
+      jsonDictionary.Add("measurementset_id", scoutSet.id);
+      var json = JsonSerializer.Serialize(jsonDictionary);
       return await http.Post("/scope/deleteScope", json);
     }
 
     public async Task<HttpResponseMessage> updateViewType(ScoutSet scoutSet, string viewType)
     {
-      Dictionary<string, string> json4 = new Dictionary<string, string>();
-      json4.Add("measurementset_id", scoutSet.id);
-      json4.Add("viewType", viewType);
-      var json = JsonSerializer.Serialize(json4);
+      Dictionary<string, string> jsonDictionary = new Dictionary<string, string>();
+      jsonDictionary.Add("measurementset_id", scoutSet.id);
+      jsonDictionary.Add("viewType", viewType);
+      var json = JsonSerializer.Serialize(jsonDictionary);
       Message = "Updating View Type...";
       // The server call is waited on synchronously here.
       return http.Post("/scope/updateViewType", json).Result;

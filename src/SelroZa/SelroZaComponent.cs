@@ -30,12 +30,12 @@ namespace SelroZa
         {
             try
             {
-                string assemblyDirectory = System.IO.Path.GetDirectoryName(
-                    System.Reflection.Assembly.GetExecutingAssembly().Location);
+                string assemblyDirectory = Path.GetDirectoryName(
+                    Assembly.GetExecutingAssembly().Location);
                 bool debug = false;
                 // Choose the appropriate .env file based on the environment
                 string envFileName = debug ? ".env.debug" : ".env.release";
-                string envFilePath = System.IO.Path.Combine(assemblyDirectory, "envFiles", envFileName);
+                string envFilePath = Path.Combine(assemblyDirectory, "envFiles", envFileName);
                 
                 // overwriteExistingVars lets file values replace variables already set in the
                 // process.
@@ -48,11 +48,11 @@ namespace SelroZa
                     probeLevelsToSearch: 4));
                 
                 
-                System.Console.WriteLine($"Loaded environment variables from {envFilePath}");
+                Console.WriteLine($"Loaded environment variables from {envFilePath}");
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine($"Error loading environment variables: {ex.Message}");
+                Console.WriteLine($"Error loading environment variables: {ex.Message}");
             }
         }
 

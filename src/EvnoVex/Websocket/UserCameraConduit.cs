@@ -358,7 +358,7 @@ namespace EvnoVex.Websocket
             if (_frameCount % 6 != 0 || _wsClient == null)
                 return;
 
-            var vp = ((DrawEventArgs)e).Display.Viewport;
+            var vp = e.Display.Viewport;
             var camPos = vp.CameraLocation;
             var camDir = vp.CameraDirection;
 
@@ -396,15 +396,15 @@ namespace EvnoVex.Websocket
 
             long timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-            var msgData = new System.Collections.Generic.Dictionary<string, object>
+            var msgData = new Dictionary<string, object>
             {
                 { "action", "broadCastTransform" },
                 { "event", "transformUpdate" },
                 { "measurementset_id", _scopeId ?? "" },
-                { "transform", new System.Collections.Generic.Dictionary<string, object>
+                { "transform", new Dictionary<string, object>
                     {
-                        { "position", new System.Collections.Generic.Dictionary<string, double> { { "x", posX }, { "y", posY }, { "z", posZ } } },
-                        { "rotation", new System.Collections.Generic.Dictionary<string, double> { { "x", qx }, { "y", qy }, { "z", qz }, { "w", qw } } }
+                        { "position", new Dictionary<string, double> { { "x", posX }, { "y", posY }, { "z", posZ } } },
+                        { "rotation", new Dictionary<string, double> { { "x", qx }, { "y", qy }, { "z", qz }, { "w", qw } } }
                     }
                 },
                 { "timestamp", timestamp }

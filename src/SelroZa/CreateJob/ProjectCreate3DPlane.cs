@@ -135,7 +135,7 @@ namespace SelroZa.CreateJob
                 {
                     // This re-solve happens while the 3D upload is still running; justUploaded
                     // makes it a no-op, and the message stays "Uploading 3D...".
-                    Rhino.RhinoApp.InvokeOnUiThread(new Action(() => { Message = "Uploading 3D..."; justUploaded = true; this.ExpireSolution(true); }));
+                    RhinoApp.InvokeOnUiThread(new Action(() => { Message = "Uploading 3D..."; justUploaded = true; this.ExpireSolution(true); }));
                     string newFileName = Guid.NewGuid().ToString();
 
                     //upload3D model
@@ -162,7 +162,7 @@ namespace SelroZa.CreateJob
                 else
                 {
 
-                    Rhino.RhinoApp.InvokeOnUiThread(new Action(() => {
+                    RhinoApp.InvokeOnUiThread(new Action(() => {
                         // This blocks the UI thread until the error body has been read.
                         string responseStr = upload1DResponse.Content.ReadAsStringAsync().Result;
                         this.Message = responseStr;

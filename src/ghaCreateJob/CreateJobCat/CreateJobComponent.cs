@@ -231,7 +231,7 @@ namespace ghaCreateJob.CreateJobCat
       if (plane != null)
       {
         Point3d origin = Point3d.Origin;
-        Rhino.Geometry.Plane measurementPlane = plane.Value;
+        Plane measurementPlane = plane.Value;
         double distance = (measurementPlane.ClosestPoint(origin) - origin) * measurementPlane.Normal;
         Dictionary<string, object> planeJson = new Dictionary<string, object>();
         // The normal gets the same axis swap as points but is not scaled, since it is a direction.
@@ -312,9 +312,9 @@ namespace ghaCreateJob.CreateJobCat
           continue;
         }
 
-        if (geometryBase.ObjectType == Rhino.DocObjects.ObjectType.Curve)
+        if (geometryBase.ObjectType == ObjectType.Curve)
         {
-          Rhino.Geometry.Curve curve = (Rhino.Geometry.Curve)geometryBase;
+          Curve curve = (Curve)geometryBase;
           try
           {
             // Curves are exported as polylines; if conversion throws, the original curve is added
